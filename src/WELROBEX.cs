@@ -637,7 +637,7 @@ namespace WELROBEX
 			if (spanGroups.Count==0)
 				throw new Exception("no corresponding group closing '}'");
 			// Leaving the depth recorded by \info re-enables text output.
-			if (spanGroups.Count<info_group)
+			if (spanGroups.Count<=info_group)
 				info_group=-1;
 			while (group_level > 0)
 			{

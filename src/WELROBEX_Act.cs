@@ -120,10 +120,12 @@ namespace WELROBEX
 
         private void log(string s)
         {
+            System.Diagnostics.Trace.WriteLine(s);
         }
         // For one with an Exception, better to use errlog
         private void errlog(string s, Exception err)
         {
+            System.Diagnostics.Trace.WriteLine(s + ": " + err.Message);
         }
 
         /// <summary>
@@ -916,6 +918,22 @@ namespace WELROBEX
             return f.FieldType;
         }
 
+        /// <summary>
+        /// The stamp is the contact's EditDate. Once a contact list is loaded, it is also kept in
+        /// the table under the contact's ID, for ActGetTimeStamp.
+        /// </summary>
+        public string ActSetTimeStamp(object contact)
+        {
+            try {
+                string stamp = ActGetValue(contact, "EditDate");
+                if (htContacts != null)
+                    htContacts[(contact as Contact).ID] = stamp;
+                return stamp;
+            } catch(Exception err) {
+                errlog("ActSetTimeStamp", err);
+                throw;
+            }
+        }
         /// <summary>
         /// Before any contact list is loaded, the stamp comes from ActSetTimeStamp; after that it
         /// comes from the table, keyed by contact ID.
