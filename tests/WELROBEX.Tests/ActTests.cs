@@ -36,11 +36,7 @@ INSERT INTO TBL_SECONDARY SELECT replace(ID, '-0001-', '-0006-'), CONTACTID, REG
 
     public ActTests()
     {
-        using var connection = new SqliteConnection("Data Source=" + database);
-        connection.Open();
-        using var cmd = connection.CreateCommand();
-        cmd.CommandText = File.ReadAllText("schema.sql") + Rows;
-        cmd.ExecuteNonQuery();
+        Execute(File.ReadAllText("schema.sql") + Rows);
     }
 
     public void Dispose()
