@@ -223,16 +223,24 @@ namespace WELROBEX {
 			if (current_state!=State.Skip && buf.Length>0)
 			{
 				string text=buf.ToString();
+				// Line breaks read as spaces (see getNextChar). In a table they only lay out the
+				// entries, so they are no part of a name or of the ";" that ends an entry.
+				if (current_state!=State.Normal)
+					text=text.Trim();
 				switch (current_state)
 				{
 					case State.Font:
+						if (text.Length==0)
+							break;
 						element_prop(typeof(RTFFont), null);
 						RTFFont f=current_element as RTFFont;
 						// The ";" ends an entry. Text before it is the name, and an unterminated
-						// chunk is kept as a provisional name.
+						// chunk is kept as a provisional name, which stays if a bare ";" ends the
+						// entry.
 						if (text.EndsWith(";"))
 						{
-							f.SetName(text.Substring(0, text.Length-1));
+							if (text.Length>1)
+								f.SetName(text.Substring(0, text.Length-1));
 							if (f.IsValid())
 								fonttbl.Add(f.getIndex(), f);
 							

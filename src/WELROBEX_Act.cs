@@ -215,8 +215,8 @@ namespace WELROBEX
 
         /// <summary>
         /// Rewrites an "=" comparison clause to the operator named by the oper attribute. The
-        /// clause must contain '='; otherwise IndexOf returns -1 and Remove throws. An unknown oper
-        /// leaves the clause with its '=' removed.
+        /// clause must contain '='; otherwise IndexOf returns -1 and Remove throws. A missing or
+        /// unknown oper puts the '=' back.
         /// </summary>
         private string FixCriterium(DBFieldDescriptor field, string s, XmlNode n)
         {
@@ -287,6 +287,8 @@ namespace WELROBEX
                 else
                     s = s.Insert(eqIndex, "=");
             }
+            else
+                s = s.Insert(eqIndex, "=");
 
             log("Filter= " + s);
             return s;
@@ -657,10 +659,13 @@ namespace WELROBEX
 
             ContactList lst;
 
-            // After ActGetContacts has run, the ID is looked up in the loaded list. A malformed ID
-            // throws from the Guid constructor.
+            // After ActGetContacts has run, the ID is looked up in the loaded list, and an ID not in
+            // it gives null. A malformed ID throws from the Guid constructor.
             if (contactIndex >= 0)
-                return listContacts[listContacts.IndexOfKey(new Guid(contactid))];
+            {
+                int i = listContacts.IndexOfKey(new Guid(contactid));
+                return i < 0 ? null : listContacts[i];
+            }
 
             try {
                 lst = ACTFR.Contacts.GetContactsByID(null, new Guid[] { new Guid(contactid) });

@@ -121,6 +121,7 @@ INSERT INTO TBL_SECONDARY SELECT replace(ID, '-0001-', '-0006-'), CONTACTID, REG
     [InlineData("Birthday", "d.ngreat", "1990-06-15 00:00:00", "Adams Baker")]
     [InlineData("Birthday", "d.nequal", "1990-06-15 00:00:00", "Adams Clark")]
     [InlineData("Birthday", "d.equal", "1990-06-15 00:00:00", "Baker")]
+    [InlineData("City", "", "Chicago", "Baker")]
     public void FilterOperatorsApply(string name, string oper, string value, string expected)
     {
         Assert.Equal(expected, string.Join(" ", Contacts("<options>" + Filter("contacts", name, oper, value) + "</options>")));
@@ -136,6 +137,7 @@ INSERT INTO TBL_SECONDARY SELECT replace(ID, '-0001-', '-0006-'), CONTACTID, REG
         object contact = null;
         act.ActGetNextContact(ref contact);
         Assert.Same(contact, act.ActGetContactByID(Adams));
+        Assert.Null(act.ActGetContactByID(Guid.NewGuid().ToString()));
     }
 
     [Fact]

@@ -27,6 +27,15 @@ public class RTFTests
 	}
 
 	[Fact]
+	public void TablesReadEntriesAcrossLineBreaks()
+	{
+		string rtf="{\\rtf1{\\fonttbl{\\f0 Arial;\r\n}\r\n{\\f1 Courier{\\*\\falt Mono};}}{\\colortbl;\r\n\\red255\\green0\\blue0;\r\n\\red0\\green0\\blue255;}"+
+			"\\f0\\cf2 a\\f1\\cf1 b}";
+		Assert.Equal(0, Convert(rtf, true, out string html, out _));
+		Assert.Equal("<span style=\"font-family:'Arial';color:#0000ff;\">a<span style=\"font-family:'Courier';color:#ff0000;\">b</span></span>", html);
+	}
+
+	[Fact]
 	public void TextKeepsBreaksOnly()
 	{
 		Assert.Equal(0, Convert(@"{\rtf1\ansi a\par b\line c\page d\column e{\*\x skip}\b f}", false, out string text, out _));
