@@ -423,10 +423,10 @@ namespace WELROBEX
             while(n != null) {
                 string name = GetAttrib(n, "name");
                 if (name.Length > 0) {
-                    GroupFieldDescriptor contactField =
+                    GroupFieldDescriptor groupField =
                         ACTFR.Groups.GetFieldDescriptor(name) as GroupFieldDescriptor;
-                    if (contactField != null)
-                        gs.Add(new SortCriteria(contactField, GetSortOrder(n)));
+                    if (groupField != null)
+                        gs.Add(new SortCriteria(groupField, GetSortOrder(n)));
                 }
                 n = n.NextSibling;
             }
@@ -504,10 +504,10 @@ namespace WELROBEX
             while(n != null) {
                 string name = GetAttrib(n, "name");
                 if (name.Length > 0) {
-                    ActivityFieldDescriptor histField =
+                    ActivityFieldDescriptor activityField =
                         ACTFR.Activities.GetFieldDescriptor(name) as ActivityFieldDescriptor;
-                    if (histField != null)
-                        af.Add(CreateActivityFilterCriterium(histField, n));
+                    if (activityField != null)
+                        af.Add(CreateActivityFilterCriterium(activityField, n));
                 }
                 n = n.NextSibling;
             }
@@ -517,21 +517,21 @@ namespace WELROBEX
             // So always add a filter so that the user at least has a chance to limit.
             if ((activityFilter == null) && (activitySort != null))
             {
-                ActivityFieldDescriptor statusField =
+                ActivityFieldDescriptor startTimeField =
                     ACTFR.Activities.GetFieldDescriptor("StartTime")
                         as ActivityFieldDescriptor;
                 activityFilter = new IActivityFilterCriteria[] { 
-                    new ActivityDateFilterCriteria(statusField,
+                    new ActivityDateFilterCriteria(startTimeField,
                         DateTime.Today.AddYears(-10),
                         DateTime.Today.AddYears(10))
                 };
             }
             else if ((activityFilter != null) && (activitySort == null))
             {
-                ActivityFieldDescriptor statusField =
+                ActivityFieldDescriptor startTimeField =
                     ACTFR.Activities.GetFieldDescriptor("StartTime")
                         as ActivityFieldDescriptor;
-                activitySort = new ActivitySortCriteria(statusField, ListSortDirection.Descending);
+                activitySort = new ActivitySortCriteria(startTimeField, ListSortDirection.Descending);
             }
 
             List<IFilterCriteria> of = new List<IFilterCriteria>();
