@@ -687,7 +687,7 @@ namespace WELROBEX
 			{
 				// Non-ASCII and control characters become hex references. For example é (233)
 				// becomes &#xe9;.
-				if ((int)ch>127 || (int)ch<' ')
+				if (ch>127 || ch<' ')
 					sb.Append("&#x"+Convert.ToString((int)ch, 16)+";");
 				else if (ch=='&')
 					sb.Append("&amp;");
